@@ -124,6 +124,21 @@ public sealed class PackageExtractorTests : IDisposable
         Assert.True(File.Exists(Path.Combine(paths.SqliteDbsPath, "Global.sqlite")));
     }
 
+    // ── The start ──
+
+    [Fact]
+    public void StartExtractsAndMergesIntoGivenSqliteDbsPath()
+    {
+        Package("BMW_ISPI_ISTA-DATA_DELTA_de-DE_4.60.0.istapackage", ("ISTA/SQLiteDeltaDBs/Lang_de-DE_Delta.sqlite",
+            Database("CREATE TABLE t (id INTEGER PRIMARY KEY, name TEXT); INSERT INTO t VALUES (1, 'new'), (2, 'added');")));
+        Package("BMW_ISPI_ISTA-DATA_de-DE_4.60.0.istapackage", ("ISTA/SQLiteDBs/Lang_de-DE.sqlite",
+            Database("CREATE TABLE t (id INTEGER PRIMARY KEY, name TEXT); INSERT INTO t VALUES (1, 'old');")));
+        var dbs = Path.Combine(_root, "SQLiteDBs");
+
+        Assert.Equal(0, Program.Main([Source, dbs]));
+        Assert.Equal(["1|new", "2|added"], Rows(Path.Combine(dbs, "Lang_de-DE.sqlite"), "SELECT * FROM t ORDER BY id"));
+    }
+
     // ── Helpers ──
 
     private void Package(string fileName, params (string Name, byte[] Data)[] entries)
