@@ -185,10 +185,10 @@ public static class PackageExtractor
 
                 // ── Build target and guard against path traversal ──
                 var fullTargetPath = Path.GetFullPath(Path.Combine(pkg.TargetBase, relativePath));
-                // The check compares full paths so an entry such as "../x" that resolves outside
-                // the target base is refused; without it a crafted archive could write anywhere
-                // the process can write.
-                if (!fullTargetPath.StartsWith(Path.GetFullPath(pkg.TargetBase), StringComparison.OrdinalIgnoreCase))
+                // The check compares full paths, the target base with a trailing separator, so an
+                // entry such as "../x" or "../<target>2/x" that resolves outside the target base is
+                // refused; without it a crafted archive could write anywhere the process can write.
+                if (!fullTargetPath.StartsWith(Path.GetFullPath(pkg.TargetBase + Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 {
                     result.Messages.Add("Skipped (path traversal): " + entry.FullName);
                     result.Errors++;
@@ -551,9 +551,6 @@ public static class PackageExtractor
         {
             result.Errors++;
             result.Messages.Add($"SQLite merge failed for {Path.GetFileName(targetFile)}: {ex.Message}");
-            // The rethrow lets the caller's per-entry handler count the entry as failed too, so
-            // one failed merge adds two errors but the remaining entries are still processed.
-            throw;
         }
     }
 

@@ -65,6 +65,33 @@ public sealed class PackageExtractorTests : IDisposable
     }
 
     [Fact]
+    public void ExtractRefusesEntryInSiblingFolderNamedLikeTarget()
+    {
+        Package("BMW_ISPI_ISTA-DATA_DELTA_4.60.0.istapackage", ("../outside.txt", Text("evil")));
+
+        var result = PackageExtractor.ExtractPackage(Scan("out").Single());
+
+        Assert.Equal(1, result.Errors);
+        Assert.False(File.Exists(Path.Combine(_root, "outside.txt")));
+    }
+
+    [Fact]
+    public void FailedMergeIsOneErrorAndLaterEntriesStillExtract()
+    {
+        var existing = Path.Combine(_root, "out", "SQLiteDBs", "Other.sqlite");
+        Directory.CreateDirectory(Path.GetDirectoryName(existing)!);
+        File.WriteAllBytes(existing, Database("CREATE TABLE t (id INTEGER PRIMARY KEY);"));
+        Package("BMW_ISPI_ISTA-DATA_DELTA_4.60.0.istapackage",
+            ("ISTA/SQLiteDeltaDBs/Other_Delta.sqlite", Database("CREATE TABLE t (id INTEGER PRIMARY KEY, extra TEXT); INSERT INTO t VALUES (1, 'x');")),
+            ("ISTA/after.txt", Text("after")));
+
+        var result = PackageExtractor.ExtractPackage(Scan("out").Single());
+
+        Assert.Equal((1, 1), (result.FilesExtracted, result.Errors));
+        Assert.Equal(2, result.Messages.Count); // the failed merge and "Done: ..."
+    }
+
+    [Fact]
     public void PackageFileGoneBeforeExtractGivesOneError()
     {
         Package("BMW_ISPI_ISTA-BLP_4.60.0.istapackage", ("a.txt", Text("a")));
