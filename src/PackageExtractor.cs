@@ -482,7 +482,9 @@ public static class PackageExtractor
     {
         try
         {
-            using var conn = new SqliteConnection($"Data Source={targetFile};Mode=ReadWrite;");
+            // Unpooled, so a merge that fails before DETACH leaves no "delta" attached to a
+            // reused connection that would make the next merge into this file fail.
+            using var conn = new SqliteConnection($"Data Source={targetFile};Mode=ReadWrite;Pooling=False;");
             conn.Open();
 
             // Attach delta database

@@ -84,11 +84,16 @@ public sealed class PackageExtractorTests : IDisposable
         Package("BMW_ISPI_ISTA-DATA_DELTA_4.60.0.istapackage",
             ("ISTA/SQLiteDeltaDBs/Other_Delta.sqlite", Database("CREATE TABLE t (id INTEGER PRIMARY KEY, extra TEXT); INSERT INTO t VALUES (1, 'x');")),
             ("ISTA/after.txt", Text("after")));
+        Package("BMW_ISPI_ISTA-DATA_DELTA_4.61.0.istapackage",
+            ("ISTA/SQLiteDeltaDBs/Other_Delta.sqlite", Database("CREATE TABLE t (id INTEGER PRIMARY KEY); INSERT INTO t VALUES (2);")));
 
-        var result = PackageExtractor.ExtractPackage(Scan("out").Single());
+        var results = Scan("out").Select(p => PackageExtractor.ExtractPackage(p)).ToList();
 
-        Assert.Equal((1, 1), (result.FilesExtracted, result.Errors));
-        Assert.Equal(2, result.Messages.Count); // the failed merge and "Done: ..."
+        Assert.Equal((1, 1), (results[0].FilesExtracted, results[0].Errors));
+        Assert.Equal(2, results[0].Messages.Count); // the failed merge and "Done: ..."
+        // The failed merge leaves nothing behind that stops the next merge into the same database.
+        Assert.Equal(0, results[1].Errors);
+        Assert.Equal(["2"], Rows(existing, "SELECT id FROM t"));
     }
 
     [Fact]
