@@ -16,11 +16,7 @@ public sealed class PackageExtractorTests : IDisposable
 
     private string Source => Path.Combine(_root, "source");
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_root, recursive: true);
-    }
+    public void Dispose() => Directory.Delete(_root, recursive: true);
 
     // ── Scan ──
 
