@@ -26,7 +26,7 @@ public static class PackageExtractor
     /// </summary>
     private static readonly Regex LocaleRegex = new(@"_([a-z]{2}-[A-Za-z0-9]{2,8})_", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    // ── Suffixes/regions that must NEVER be extracted ──
+    // ── Entries that must NEVER be extracted ──
 
     private static readonly string[] SkipFiles = [
         "[Content_Types].xml",
@@ -537,7 +537,7 @@ public static class PackageExtractor
                 // without a key only gain rows, so running the same delta twice duplicates them.
                 insertCmd.CommandText = $"INSERT OR REPLACE INTO {quotedTable} ({cols}) SELECT {cols} FROM delta.{quotedTable};";
                 var merged = insertCmd.ExecuteNonQuery();
-                if (progress != null) progress.Report($"  Merged {merged} rows into {tableName}");
+                progress?.Report($"  Merged {merged} rows into {tableName}");
             }
 
             // Detach
